@@ -24,6 +24,11 @@ namespace plugins
 
         private string protocolo;
 
+        public plugin_supernova_ribeiraodasneves()
+        {
+            System.Net.ServicePointManager.ServerCertificateValidationCallback = ValidaCertificado;
+        }
+
         /// <summary>
         /// Reports the plugin interface version "3". The dated VERSAO string is only written to the
         /// log.
