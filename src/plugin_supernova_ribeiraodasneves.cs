@@ -1033,36 +1033,33 @@ namespace plugins
                         destValoresDeclServ = destDadosServ.Valores;
                         destValoresDeclServ.ValorServicos = orgValoresDeclServ.ValorServicos;
 
-                        // Only ValorServicos and the deduction pair are copied from the city
-                        // values. The remaining fields are assigned from the destination object to
-                        // itself, so they keep their defaults.
                         destValoresDeclServ.ValorDeducoesSpecified = orgValoresDeclServ.ValorDeducoesSpecified;
                         destValoresDeclServ.ValorDeducoes = orgValoresDeclServ.ValorDeducoes;
-                        destValoresDeclServ.ValorPisSpecified = destValoresDeclServ.ValorPisSpecified;
-                        destValoresDeclServ.ValorPis = destValoresDeclServ.ValorPis;
-                        destValoresDeclServ.ValorCofinsSpecified = destValoresDeclServ.ValorCofinsSpecified;
-                        destValoresDeclServ.ValorCofins = destValoresDeclServ.ValorCofins;
-                        destValoresDeclServ.ValorInssSpecified = destValoresDeclServ.ValorInssSpecified;
-                        destValoresDeclServ.ValorInss = destValoresDeclServ.ValorInss;
-                        destValoresDeclServ.ValorIrSpecified = destValoresDeclServ.ValorIrSpecified;
-                        destValoresDeclServ.ValorIr = destValoresDeclServ.ValorIr;
-                        destValoresDeclServ.ValorCsllSpecified = destValoresDeclServ.ValorCsllSpecified;
-                        destValoresDeclServ.ValorCsll = destValoresDeclServ.ValorCsll;
-                        destValoresDeclServ.OutrasRetencoesSpecified = destValoresDeclServ.OutrasRetencoesSpecified;
-                        destValoresDeclServ.OutrasRetencoes = destValoresDeclServ.OutrasRetencoes;
-                        destValoresDeclServ.ValorIssSpecified = destValoresDeclServ.ValorIssSpecified;
-                        destValoresDeclServ.ValorIss = destValoresDeclServ.ValorIss;
-                        destValoresDeclServ.AliquotaSpecified = destValoresDeclServ.AliquotaSpecified;
-                        destValoresDeclServ.Aliquota = destValoresDeclServ.Aliquota;
-                        destValoresDeclServ.DescontoIncondicionadoSpecified = destValoresDeclServ.DescontoIncondicionadoSpecified;
-                        destValoresDeclServ.DescontoIncondicionado = destValoresDeclServ.DescontoIncondicionado;
-                        destValoresDeclServ.DescontoCondicionadoSpecified = destValoresDeclServ.DescontoCondicionadoSpecified;
-                        destValoresDeclServ.DescontoCondicionado = destValoresDeclServ.DescontoCondicionado;
+                        destValoresDeclServ.ValorPisSpecified = orgValoresDeclServ.ValorPisSpecified;
+                        destValoresDeclServ.ValorPis = orgValoresDeclServ.ValorPis;
+                        destValoresDeclServ.ValorCofinsSpecified = orgValoresDeclServ.ValorCofinsSpecified;
+                        destValoresDeclServ.ValorCofins = orgValoresDeclServ.ValorCofins;
+                        destValoresDeclServ.ValorInssSpecified = orgValoresDeclServ.ValorInssSpecified;
+                        destValoresDeclServ.ValorInss = orgValoresDeclServ.ValorInss;
+                        destValoresDeclServ.ValorIrSpecified = orgValoresDeclServ.ValorIrSpecified;
+                        destValoresDeclServ.ValorIr = orgValoresDeclServ.ValorIr;
+                        destValoresDeclServ.ValorCsllSpecified = orgValoresDeclServ.ValorCsllSpecified;
+                        destValoresDeclServ.ValorCsll = orgValoresDeclServ.ValorCsll;
+                        destValoresDeclServ.OutrasRetencoesSpecified = orgValoresDeclServ.OutrasRetencoesSpecified;
+                        destValoresDeclServ.OutrasRetencoes = orgValoresDeclServ.OutrasRetencoes;
+                        destValoresDeclServ.ValorIssSpecified = orgValoresDeclServ.ValorIssSpecified;
+                        destValoresDeclServ.ValorIss = orgValoresDeclServ.ValorIss;
+                        destValoresDeclServ.AliquotaSpecified = orgValoresDeclServ.AliquotaSpecified;
+                        destValoresDeclServ.Aliquota = orgValoresDeclServ.Aliquota;
+                        destValoresDeclServ.DescontoIncondicionadoSpecified = orgValoresDeclServ.DescontoIncondicionadoSpecified;
+                        destValoresDeclServ.DescontoIncondicionado = orgValoresDeclServ.DescontoIncondicionado;
+                        destValoresDeclServ.DescontoCondicionadoSpecified = orgValoresDeclServ.DescontoCondicionadoSpecified;
+                        destValoresDeclServ.DescontoCondicionado = orgValoresDeclServ.DescontoCondicionado;
                     }
 
                     destDadosServ.IssRetido = orgDadosServ.IssRetido;
-                    destDadosServ.ResponsavelRetencaoSpecified = destDadosServ.ResponsavelRetencaoSpecified;
-                    destDadosServ.ResponsavelRetencao = destDadosServ.ResponsavelRetencao;
+                    destDadosServ.ResponsavelRetencaoSpecified = orgDadosServ.ResponsavelRetencaoSpecified;
+                    destDadosServ.ResponsavelRetencao = orgDadosServ.ResponsavelRetencao;
                     destDadosServ.ItemListaServico = orgDadosServ.ItemListaServico;
                     destDadosServ.CodigoCnaeSpecified = orgDadosServ.CodigoCnaeSpecified;
                     // The CNAE code is converted to Int32. A non-numeric value throws.
