@@ -22,6 +22,10 @@ namespace servidor_supernova_ribeiraodasneves
     {
         private const string RAIZ = " xmlns:ns2=\"http://www.w3.org/2000/09/xmldsig#\" xmlns:ns3=\"http://www.abrasf.org.br/nfse.xsd\"";
         private const int NOTASPORPAGINA = 50;
+        private static readonly Dictionary<string, string> RAIZES = new Dictionary<string, string> {
+            { "RecepcionarLoteRps", "EnviarLoteRpsResposta" }, { "ConsultarLoteRps", "ConsultarLoteRpsResposta" },
+            { "ConsultarNfsePorRps", "ConsultarNfseRpsResposta" }, { "ConsultarNfseFaixa", "ConsultarNfseFaixaResposta" },
+            { "CancelarNfse", "CancelarNfseResposta" } };
 
         private class Nota
         {
@@ -103,10 +107,7 @@ namespace servidor_supernova_ribeiraodasneves
         {
             XmlDocument pedido = new XmlDocument { PreserveWhitespace = true };
             pedido.LoadXml(xml);
-            string raiz = new Dictionary<string, string> {
-                { "RecepcionarLoteRps", "EnviarLoteRpsResposta" }, { "ConsultarLoteRps", "ConsultarLoteRpsResposta" },
-                { "ConsultarNfsePorRps", "ConsultarNfseRpsResposta" }, { "ConsultarNfseFaixa", "ConsultarNfseFaixaResposta" },
-                { "CancelarNfse", "CancelarNfseResposta" } }[operacao];
+            string raiz = RAIZES[operacao];
             string corpo = AssinaturasValidas(pedido) ? null : Mensagem("E63", "Assinatura digital inválida.", "Assine o XML com um certificado válido.");
             foreach (XmlElement prestador in pedido.GetElementsByTagName("Prestador", "*"))
             {
