@@ -207,7 +207,8 @@ namespace servidor_supernova_ribeiraodasneves
         {
             XmlElement rps = (XmlElement)pedido.GetElementsByTagName("IdentificacaoRps", "*")[0];
             string cnpj = Texto((XmlElement)pedido.GetElementsByTagName("Prestador", "*")[0], "CpfCnpj");
-            Nota nota = notas.FirstOrDefault(n => n.Cnpj == cnpj && n.RpsNumero == Texto(rps, "Numero") && n.Serie == Texto(rps, "Serie") && n.Tipo == Texto(rps, "Tipo"));
+            string numero = Texto(rps, "Numero"), serie = Texto(rps, "Serie"), tipo = Texto(rps, "Tipo");
+            Nota nota = notas.FirstOrDefault(n => n.Cnpj == cnpj && n.RpsNumero == numero && n.Serie == serie && n.Tipo == tipo);
             return nota == null ? Mensagem("E4", "Esse RPS não foi enviado para a nossa base de dados.", "Envie o lote com o RPS.") : Resumo(nota);
         }
 
@@ -215,7 +216,8 @@ namespace servidor_supernova_ribeiraodasneves
         {
             string cnpj = Texto((XmlElement)pedido.GetElementsByTagName("Prestador", "*")[0], "CpfCnpj");
             long inicial = NumeroSemLetra(Texto(pedido.DocumentElement, "NumeroNfseInicial"));
-            long final = Texto(pedido.DocumentElement, "NumeroNfseFinal") == null ? inicial : NumeroSemLetra(Texto(pedido.DocumentElement, "NumeroNfseFinal"));
+            string numeroFinal = Texto(pedido.DocumentElement, "NumeroNfseFinal");
+            long final = numeroFinal == null ? inicial : NumeroSemLetra(numeroFinal);
             int pagina = Math.Max(1, int.Parse(Texto(pedido.DocumentElement, "Pagina") ?? "1"));
             List<Nota> achadas = notas.Where(n => n.Cnpj == cnpj && NumeroSemLetra(n.Numero) >= inicial && NumeroSemLetra(n.Numero) <= final)
                 .Skip((pagina - 1) * NOTASPORPAGINA).Take(NOTASPORPAGINA).ToList();
@@ -229,8 +231,9 @@ namespace servidor_supernova_ribeiraodasneves
         private string CancelarNfse(XmlDocument pedido)
         {
             XmlElement identificacao = (XmlElement)pedido.GetElementsByTagName("IdentificacaoNfse", "*")[0];
-            Nota nota = notas.FirstOrDefault(n => NumeroSemLetra(n.Numero) == NumeroSemLetra(Texto(identificacao, "Numero"))
-                && n.Cnpj == Texto(identificacao, "CpfCnpj") && n.InscricaoMunicipal == Texto(identificacao, "InscricaoMunicipal"));
+            long numero = NumeroSemLetra(Texto(identificacao, "Numero"));
+            string cnpj = Texto(identificacao, "CpfCnpj"), inscricaoMunicipal = Texto(identificacao, "InscricaoMunicipal");
+            Nota nota = notas.FirstOrDefault(n => NumeroSemLetra(n.Numero) == numero && n.Cnpj == cnpj && n.InscricaoMunicipal == inscricaoMunicipal);
             if (nota == null)
             {
                 return Mensagem("E78", "NFS-e não encontrada para o prestador informado.", "Informe o número de uma NFS-e emitida pelo prestador.");
