@@ -131,9 +131,8 @@ namespace plugins
             XmlNodeList protocoloValido = doc.GetElementsByTagName("Protocolo", "*");
             // When the city returns a Protocolo, the batch was accepted. Any ListaMensagemRetorno
             // sent alongside it is emptied and its empty tag removed, so the converted reply
-            // carries only the protocol. This branch reads nodes[0] and so expects a
-            // ListaMensagemRetorno whenever a Protocolo exists; with none, it throws.
-            if (protocoloValido != null && protocoloValido.Count > 0) { 
+            // carries only the protocol.
+            if (protocoloValido != null && protocoloValido.Count > 0 && nodes.Count > 0) { 
                 nodes[0].RemoveAll();
                 result = doc.OuterXml;
                 // RemoveAll leaves the element as an open/close pair, not a self-closing tag. That
@@ -244,9 +243,9 @@ namespace plugins
                         // The message children are read by position: the first is the code, the
                         // second the message, the third the correction. When a child is missing, a
                         // fixed default is used in its place.
-                        var anodeCodigo = anode.ChildNodes.Item(0) != null ? anode.ChildNodes.Item(0).InnerText : "E99";
-                        var anodeMensagem = anode.ChildNodes.Item(1) != null ? anode.ChildNodes.Item(1).InnerText : "Erro retornado pela Prefeitura de Ribeirão das Neves";
-                        var anodeCorrecao = anode.ChildNodes.Item(2) != null ? anode.ChildNodes.Item(2).InnerText : "Verificar erro retornado da Prefeitura";
+                        var anodeCodigo = anode.ChildNodes.Item(0) != null ? System.Security.SecurityElement.Escape(anode.ChildNodes.Item(0).InnerText) : "E99";
+                        var anodeMensagem = anode.ChildNodes.Item(1) != null ? System.Security.SecurityElement.Escape(anode.ChildNodes.Item(1).InnerText) : "Erro retornado pela Prefeitura de Ribeirão das Neves";
+                        var anodeCorrecao = anode.ChildNodes.Item(2) != null ? System.Security.SecurityElement.Escape(anode.ChildNodes.Item(2).InnerText) : "Verificar erro retornado da Prefeitura";
                         result += "<MensagemRetorno>"
                              + "<Codigo>" + anodeCodigo + "</Codigo>"
                              + "<Mensagem>" + anodeMensagem + "</Mensagem>"
@@ -264,9 +263,8 @@ namespace plugins
                 //RETORNAR RESPOSTA COM MENSAGEM DE ERRO DE EXCEÇÃO
                 Log.WriteLine("Nota com erro 2: catch: " + ex.Message);
 
-                // The exception text is placed unescaped inside Correcao. A message containing '<'
-                // or '&' makes this reply malformed XML.
-                resposta = "<?xml version=\"1.0\" encoding=\"UTF-8\"?><ConsultarLoteRpsResposta xmlns:xsi=\"http://www.w3.org/2001/XMLSchema-instance\" xmlns:xsd=\"http://www.w3.org/2001/XMLSchema\" xmlns=\"http://www.abrasf.org.br/nfse.xsd\"><Situacao>1</Situacao><ListaMensagemRetorno><MensagemRetorno><Codigo>E99</Codigo><Mensagem>Erro de exceção no plugin_supernova_ribeiraodasneves</Mensagem><Correcao>" + ex.Message + "</Correcao></MensagemRetorno></ListaMensagemRetorno></ConsultarLoteRpsResposta>";
+                // The exception text is escaped inside Correcao, so the reply stays well-formed XML.
+                resposta = "<?xml version=\"1.0\" encoding=\"UTF-8\"?><ConsultarLoteRpsResposta xmlns:xsi=\"http://www.w3.org/2001/XMLSchema-instance\" xmlns:xsd=\"http://www.w3.org/2001/XMLSchema\" xmlns=\"http://www.abrasf.org.br/nfse.xsd\"><Situacao>1</Situacao><ListaMensagemRetorno><MensagemRetorno><Codigo>E99</Codigo><Mensagem>Erro de exceção no plugin_supernova_ribeiraodasneves</Mensagem><Correcao>" + System.Security.SecurityElement.Escape(ex.Message) + "</Correcao></MensagemRetorno></ListaMensagemRetorno></ConsultarLoteRpsResposta>";
 
             }
 
@@ -338,6 +336,7 @@ namespace plugins
 						// When the reply has no MensagemRetornoLote, a fixed "empty reply" message
 						// is written first. Any Codigo/Mensagem pairs found are then appended
 						// after it.
+						result = "";
 						if(nodesRetornoLote.Count == 0)
 						{
 							result = "<MensagemRetorno><Codigo>E999</Codigo><Mensagem>Resposta da Prefeitura retornada vazia</Mensagem><Correcao>Verefique se os campos enviados estão com o número corretos de caracteres a ser enviados!</Correcao></MensagemRetorno>";
@@ -349,8 +348,8 @@ namespace plugins
 						for (int i = 0; i < nodesCodigo.Count; i++)
 						{
 							result += "<MensagemRetorno>"
-								 + "<Codigo>" + nodesCodigo[i].InnerText + "</Codigo>"
-								 + "<Mensagem>" + nodesMens[i].InnerText + "</Mensagem>"
+								 + "<Codigo>" + System.Security.SecurityElement.Escape(nodesCodigo[i].InnerText) + "</Codigo>"
+								 + "<Mensagem>" + System.Security.SecurityElement.Escape(nodesMens[i].InnerText) + "</Mensagem>"
 								 + "</MensagemRetorno>";
 							Log.WriteLine("RESP " + result);
 						}
@@ -441,8 +440,8 @@ namespace plugins
                             for (int i = 0; i < nodesCodigo.Count; i++)
                             {
                                 result += "<MensagemRetorno>"
-                                     + "<Codigo>" + nodesCodigo[i].InnerText + "</Codigo>"
-                                     + "<Mensagem>" + nodesMens[i].InnerText + "</Mensagem>"
+                                     + "<Codigo>" + System.Security.SecurityElement.Escape(nodesCodigo[i].InnerText) + "</Codigo>"
+                                     + "<Mensagem>" + System.Security.SecurityElement.Escape(nodesMens[i].InnerText) + "</Mensagem>"
                                      + "</MensagemRetorno>";
                                 Log.WriteLine("RESP " + result);
                             }
@@ -540,8 +539,8 @@ namespace plugins
                         for (int i = 0; i < nodesCodigo.Count; i++)
                         {
                             result += "<MensagemRetorno>"
-                                 + "<Codigo>" + nodesCodigo[i].InnerText + "</Codigo>"
-                                 + "<Mensagem>" + nodesMens[i].InnerText + "</Mensagem>"
+                                 + "<Codigo>" + System.Security.SecurityElement.Escape(nodesCodigo[i].InnerText) + "</Codigo>"
+                                 + "<Mensagem>" + System.Security.SecurityElement.Escape(nodesMens[i].InnerText) + "</Mensagem>"
                                  + "</MensagemRetorno>";
                             Log.WriteLine("RESP " + result);
                         }
@@ -559,9 +558,8 @@ namespace plugins
                 //RETORNAR RESPOSTA COM MENSAGEM DE ERRO DE EXCEÇÃO
                 Log.WriteLine("Nota com erro 2: catch: " + ex.Message);
 
-                // The exception message goes into Correcao without escaping, as in the other catch
-                // blocks.
-                resposta = "<CancelarNfseResposta xmlns=\"http://www.abrasf.org.br/nfse.xsd\"><ListaMensagemRetorno><MensagemRetorno><Codigo>E99</Codigo><Mensagem>Erro de exceção no plugin_supernova_ribeiraodasneves</Mensagem><Correcao>" + ex.Message + "</Correcao></MensagemRetorno></ListaMensagemRetorno></CancelarNfseResposta>";
+                // The exception message is escaped inside Correcao, as in BeltaroConsultarLoteRps.
+                resposta = "<CancelarNfseResposta xmlns=\"http://www.abrasf.org.br/nfse.xsd\"><ListaMensagemRetorno><MensagemRetorno><Codigo>E99</Codigo><Mensagem>Erro de exceção no plugin_supernova_ribeiraodasneves</Mensagem><Correcao>" + System.Security.SecurityElement.Escape(ex.Message) + "</Correcao></MensagemRetorno></ListaMensagemRetorno></CancelarNfseResposta>";
                 
             }
 
@@ -674,6 +672,7 @@ namespace plugins
 
                 destinoServico.IssRetido = origemServico.IssRetido;
                 destinoServico.ResponsavelRetencao = origemServico.ResponsavelRetencao;
+                destinoServico.ResponsavelRetencaoSpecified = origemServico.ResponsavelRetencaoSpecified;
                 destinoServico.ItemListaServico = origemServico.ItemListaServico;
                 destinoServico.CodigoCnaeSpecified = origemServico.CodigoCnaeSpecified;
                 destinoServico.CodigoCnae = origemServico.CodigoCnae;
@@ -728,13 +727,12 @@ namespace plugins
                         destinoTomador.Endereco.CodigoPaisSpecified = true;
                         // 1058 is the default country code when none can be read. The country
                         // always comes from the first ComplementoServicos entry, even for later
-                        // RPS. If CodigoPais is present but not numeric, TryParse sets pais to 0,
-                        // and 0 is what gets written.
+                        // RPS. If CodigoPais is present but not numeric, the default is kept.
                         int pais = 1058;
                         if (orig.ComplementoServicos[0].Servico.CodigoPais != null
-                            && int.TryParse(orig.ComplementoServicos[0].Servico.CodigoPais, out pais))
+                            && int.TryParse(orig.ComplementoServicos[0].Servico.CodigoPais, out int paisLido))
                         {
-                            destinoTomador.Endereco.CodigoPais = pais;
+                            pais = paisLido;
                         }
                         destinoTomador.Endereco.CodigoPais = pais;
                         destinoTomador.Endereco.Cep = origemTomador.Endereco.Cep;
@@ -859,9 +857,9 @@ namespace plugins
             destino.Prestador.InscricaoMunicipal = orig.ConsultarNfseRpsEnvio.Prestador.InscricaoMunicipal;
             destino.IdentificacaoRps = new nfse_supernova_ribeiraodasneves.tcIdentificacaoRps();
 
-            // Pads to five characters to match the RPS number format used when sending. Longer
-            // numbers are left as they are.
-            destino.IdentificacaoRps.Numero = orig.ConsultarNfseRpsEnvio.IdentificacaoRps.Numero.PadLeft(5, '0');
+            // Drops the leading zeros and pads to five characters, as the number is sent with the
+            // batch. Longer numbers are left as they are.
+            destino.IdentificacaoRps.Numero = orig.ConsultarNfseRpsEnvio.IdentificacaoRps.Numero.TrimStart('0').PadLeft(5, '0');
 
             destino.IdentificacaoRps.Serie = orig.ConsultarNfseRpsEnvio.IdentificacaoRps.Serie;
 			destino.IdentificacaoRps.Tipo = orig.ConsultarNfseRpsEnvio.IdentificacaoRps.Tipo;
@@ -978,9 +976,8 @@ namespace plugins
                 nfseDest.EnderecoPrestadorServico = new nfsetipos.tcEndereco();
                 nfseDest.EnderecoPrestadorServico.Endereco = nfseOrig.PrestadorServico.Endereco.Endereco;
                 nfseDest.EnderecoPrestadorServico.Numero = nfseOrig.PrestadorServico.Endereco.Numero;
-                // Complemento is copied only when it is not empty. A null Complemento throws on
-                // Equals.
-                if (!nfseOrig.PrestadorServico.Endereco.Complemento.Equals(""))
+                // Complemento is copied only when it is neither missing nor empty.
+                if (!string.IsNullOrEmpty(nfseOrig.PrestadorServico.Endereco.Complemento))
                 {
                     nfseDest.EnderecoPrestadorServico.Complemento = nfseOrig.PrestadorServico.Endereco.Complemento;
                 }
@@ -1109,8 +1106,7 @@ namespace plugins
                         destInfDpsn.Tomador.Endereco.Uf = orgInfDps.Tomador.Endereco.Uf;
                         destInfDpsn.Tomador.Endereco.CodigoPaisSpecified = orgInfDps.Tomador.Endereco.CodigoPaisSpecified;
                         destInfDpsn.Tomador.Endereco.CodigoPais = orgInfDps.Tomador.Endereco.CodigoPais;
-                        // Cep is converted with ToString, so a null Cep throws here.
-                        destInfDpsn.Tomador.Endereco.Cep = orgInfDps.Tomador.Endereco.Cep.ToString();
+                        destInfDpsn.Tomador.Endereco.Cep = orgInfDps.Tomador.Endereco.Cep;
                     }
 
                     if (orgInfDps.Tomador.Contato != null)

@@ -3,7 +3,9 @@ using System.IO;
 using System.Linq;
 using System.Net;
 using System.Net.Sockets;
+using System.Security;
 using System.Security.Cryptography.X509Certificates;
+using System.Text;
 using System.Xml.Linq;
 using System.Xml.Schema;
 using System.Xml.Serialization;
@@ -19,22 +21,53 @@ namespace tests
     {
         private readonly servidor_supernova_ribeiraodasneves.Servidor servidor;
         private readonly string url;
+        private HttpListener cidadeDeTeste;
+        private string pedidoRecebido;
         private readonly IPluginSolucao plugin = new plugins.plugin_supernova_ribeiraodasneves();
         private readonly X509Certificate2 certificado = new X509Certificate2(Arquivo("certificado.pfx"), "1234");
 
         public PluginTests()
         {
-            TcpListener porta = new TcpListener(IPAddress.Loopback, 0);
-            porta.Start();
-            url = "http://127.0.0.1:" + ((IPEndPoint)porta.LocalEndpoint).Port + "/nfe/snissdigitalsvc";
-            porta.Stop();
+            url = UrlLivre();
             servidor = new servidor_supernova_ribeiraodasneves.Servidor(url);
             servidor.Inicia();
+        }
+
+        private static string UrlLivre()
+        {
+            TcpListener porta = new TcpListener(IPAddress.Loopback, 0);
+            porta.Start();
+            string livre = "http://127.0.0.1:" + ((IPEndPoint)porta.LocalEndpoint).Port + "/nfe/snissdigitalsvc";
+            porta.Stop();
+            return livre;
+        }
+
+        // A city that answers one call with the root raiz holding corpo, for the shapes that the
+        // replacement does not give; it keeps the request that it got.
+        private string CidadeQueResponde(string operacao, string raiz, string corpo)
+        {
+            string endereco = UrlLivre();
+            cidadeDeTeste = new HttpListener();
+            cidadeDeTeste.Prefixes.Add(endereco + "/");
+            cidadeDeTeste.Start();
+            cidadeDeTeste.BeginGetContext(chamada =>
+            {
+                HttpListenerContext contexto = cidadeDeTeste.EndGetContext(chamada);
+                pedidoRecebido = new StreamReader(contexto.Request.InputStream).ReadToEnd();
+                string retorno = "<" + raiz + " xmlns:ns2=\"http://www.w3.org/2000/09/xmldsig#\" xmlns:ns3=\"http://www.abrasf.org.br/nfse.xsd\">" + corpo + "</" + raiz + ">";
+                byte[] bytes = Encoding.UTF8.GetBytes("<soap:Envelope xmlns:soap=\"http://schemas.xmlsoap.org/soap/envelope/\"><soap:Body><" + operacao + "Response xmlns=\"http://nfse.ribeiraodasneves.mg.gov.br/\"><return xmlns=\"\">"
+                    + SecurityElement.Escape(retorno) + "</return></" + operacao + "Response></soap:Body></soap:Envelope>");
+                contexto.Response.ContentType = "text/xml; charset=utf-8";
+                contexto.Response.ContentLength64 = bytes.Length;
+                contexto.Response.Close(bytes, true);
+            }, null);
+            return endereco;
         }
 
         public void Dispose()
         {
             servidor.Para();
+            cidadeDeTeste?.Close();
         }
 
         private static string Arquivo(string nome)
@@ -86,6 +119,15 @@ namespace tests
             Assert.Equal(new[] { "000001" }, Valores(resposta, "Protocolo"));
             Assert.Equal(new[] { "1" }, Valores(resposta, "NumeroLote"));
             Assert.Empty(Valores(resposta, "ListaMensagemRetorno"));
+
+            // A city that accepts the batch with no ListaMensagemRetorno beside the protocol; the
+            // retention's responsible goes with the RPS.
+            nfsetipos.BeltaroEnviarLoteRpsEnvio lote = Pedido<nfsetipos.BeltaroEnviarLoteRpsEnvio>("EnviarLoteRps");
+            lote.EnviarLoteRpsEnvio.LoteRps.ListaRps[0].InfDeclaracaoPrestacaoServico.Servico.ResponsavelRetencao = 1;
+            lote.EnviarLoteRpsEnvio.LoteRps.ListaRps[0].InfDeclaracaoPrestacaoServico.Servico.ResponsavelRetencaoSpecified = true;
+            plugin.BeltaroEnviarLoteRps(lote, CidadeQueResponde("RecepcionarLoteRps", "EnviarLoteRpsResposta", "<NumeroLote>1</NumeroLote><Protocolo>000007</Protocolo>"), null, ref resposta);
+            Assert.Equal(new[] { "000007" }, Valores(resposta, "Protocolo"));
+            Assert.Equal(new[] { "1" }, Valores(Valores(pedidoRecebido, "xml").Single(), "ResponsavelRetencao"));
         }
 
         [Fact]
@@ -117,6 +159,13 @@ namespace tests
             plugin.BeltaroConsultarNfseRps(envio, url, null, ref resposta);
             Assert.Equal(new[] { "2", "00002" }, Valores(resposta, "Numero"));
             Assert.Single(Valores(resposta, "CodigoVerificacao"));
+
+            envio.ConsultarNfseRpsEnvio.IdentificacaoRps.Numero = "0000001";
+            plugin.BeltaroConsultarNfseRps(envio, url, null, ref resposta);
+            Assert.Equal(new[] { "1", "00001" }, Valores(resposta, "Numero"));
+
+            plugin.BeltaroConsultarNfseRps(envio, CidadeQueResponde("ConsultarNfsePorRps", "ConsultarNfseRpsResposta", "<ListaMensagemRetornoLote><MensagemRetornoLote><Codigo>E4</Codigo><Mensagem>RPS não encontrado.</Mensagem></MensagemRetornoLote></ListaMensagemRetornoLote>"), null, ref resposta);
+            Assert.Equal(new[] { "RPS não encontrado." }, Valores(resposta, "Mensagem"));
         }
 
         [Fact]
@@ -147,12 +196,17 @@ namespace tests
             cidade.tcInfNfse nfse = new cidade.tcInfNfse
             {
                 Id = "T7", Numero = "T7", CodigoVerificacao = "ABC", DataEmissao = new DateTime(2026, 12, 14),
-                PrestadorServico = new cidade.tcDadosPrestador(),
+                PrestadorServico = new cidade.tcDadosPrestador { Endereco = new cidade.tcEndereco { Numero = "250" } },
                 DeclaracaoPrestacaoServico = new cidade.tcDeclaracaoPrestacaoServico
                 {
                     InfDeclaracaoPrestacaoServico = new cidade.tcInfDeclaracaoPrestacaoServico
                     {
                         Rps = new cidade.tcInfRps { IdentificacaoRps = new cidade.tcIdentificacaoRps { Numero = "00007", Serie = "E", Tipo = 1 } },
+                        Tomador = new cidade.tcDadosTomador
+                        {
+                            IdentificacaoTomador = new cidade.tcIdentificacaoTomador { CpfCnpj = new cidade.tcCpfCnpj { Item = "12345678909" } },
+                            Endereco = new cidade.tcEndereco { Endereco = "Calle Mayor" },
+                        },
                         Servico = new cidade.tcDadosServico
                         {
                             ResponsavelRetencao = 2, ResponsavelRetencaoSpecified = true,
@@ -175,6 +229,8 @@ namespace tests
             Assert.Equal(new[] { 25m, 2.5m, 6.5m, 10m }, new[] { servico.Valores.ValorIss, servico.Valores.Aliquota, servico.Valores.ValorPis, servico.Valores.DescontoCondicionado });
             Assert.True(servico.Valores.ValorIssSpecified && servico.Valores.DescontoCondicionadoSpecified && servico.ResponsavelRetencaoSpecified);
             Assert.Equal(2, servico.ResponsavelRetencao);
+            Assert.Equal("250", convertida.EnderecoPrestadorServico.Numero);
+            Assert.Equal("Calle Mayor", convertida.DeclaracaoPrestacaoServico.InfDeclaracaoPrestacaoServico.Tomador.Endereco.Endereco);
 
             nfsetipos.ConsultarNfseRpsResposta rps = conversor.ConverteConsultarNfseRpsResposta(new cidade.ConsultarNfseRpsResposta { Item = lista[0] });
             Assert.Equal(25m, ((nfsetipos.tcCompNfse)rps.Item).Nfse.InfNfse.DeclaracaoPrestacaoServico.InfDeclaracaoPrestacaoServico.Servico.Valores.ValorIss);
