@@ -578,9 +578,8 @@ namespace plugins
                     destino.LoteRps.versao = "2.01";
 
             destino.LoteRps.CpfCnpj = new nfse_supernova_ribeiraodasneves.tcCpfCnpj();
-            // Only the enum value 0 is kept. Every other choice value maps to 1, so the two enum
-            // types must keep the same first member.
-            destino.LoteRps.CpfCnpj.ItemElementName = (nfse_supernova_ribeiraodasneves.ItemChoiceType)(orig.EnviarLoteRpsEnvio.LoteRps.CpfCnpj.ItemElementName == 0 ? 0 : 1);
+            // Cnpj stays Cnpj; every other choice value is sent as Cpf.
+            destino.LoteRps.CpfCnpj.ItemElementName = orig.EnviarLoteRpsEnvio.LoteRps.CpfCnpj.ItemElementName == nfsetipos.ItemChoiceType.Cnpj ? nfse_supernova_ribeiraodasneves.ItemChoiceType.Cnpj : nfse_supernova_ribeiraodasneves.ItemChoiceType.Cpf;
             destino.LoteRps.CpfCnpj.Item = orig.EnviarLoteRpsEnvio.LoteRps.CpfCnpj.Item;
             destino.LoteRps.InscricaoMunicipal = orig.EnviarLoteRpsEnvio.LoteRps.InscricaoMunicipal;
             destino.LoteRps.QuantidadeRps = orig.EnviarLoteRpsEnvio.LoteRps.QuantidadeRps;
@@ -692,7 +691,7 @@ namespace plugins
 
                 destinoInfDPS.Prestador = new nfse_supernova_ribeiraodasneves.tcIdentificacaoPrestador();
                 destinoInfDPS.Prestador.CpfCnpj = new nfse_supernova_ribeiraodasneves.tcCpfCnpj();
-                destinoInfDPS.Prestador.CpfCnpj.ItemElementName = (nfse_supernova_ribeiraodasneves.ItemChoiceType)(origemInfDPS.Prestador.CpfCnpj.ItemElementName == 0 ? 0 : 1);
+                destinoInfDPS.Prestador.CpfCnpj.ItemElementName = origemInfDPS.Prestador.CpfCnpj.ItemElementName == nfsetipos.ItemChoiceType.Cnpj ? nfse_supernova_ribeiraodasneves.ItemChoiceType.Cnpj : nfse_supernova_ribeiraodasneves.ItemChoiceType.Cpf;
                 destinoInfDPS.Prestador.CpfCnpj.Item = origemInfDPS.Prestador.CpfCnpj.Item;
                 destinoInfDPS.Prestador.InscricaoMunicipal = origemInfDPS.Prestador.InscricaoMunicipal;
 
@@ -708,7 +707,7 @@ namespace plugins
                         if (origemTomador.IdentificacaoTomador.CpfCnpj != null)
                         {
                             destinoTomador.IdentificacaoTomador.CpfCnpj = new nfse_supernova_ribeiraodasneves.tcCpfCnpj();
-                            destinoTomador.IdentificacaoTomador.CpfCnpj.ItemElementName = (nfse_supernova_ribeiraodasneves.ItemChoiceType)(origemTomador.IdentificacaoTomador.CpfCnpj.ItemElementName == 0 ? 0 : 1);
+                            destinoTomador.IdentificacaoTomador.CpfCnpj.ItemElementName = origemTomador.IdentificacaoTomador.CpfCnpj.ItemElementName == nfsetipos.ItemChoiceType.Cnpj ? nfse_supernova_ribeiraodasneves.ItemChoiceType.Cnpj : nfse_supernova_ribeiraodasneves.ItemChoiceType.Cpf;
                             destinoTomador.IdentificacaoTomador.CpfCnpj.Item = origemTomador.IdentificacaoTomador.CpfCnpj.Item;
                         }
                         destinoTomador.IdentificacaoTomador.InscricaoMunicipal = origemTomador.IdentificacaoTomador.InscricaoMunicipal;
@@ -798,7 +797,7 @@ namespace plugins
             nfse_supernova_ribeiraodasneves.ConsultarLoteRpsEnvio destino = new nfse_supernova_ribeiraodasneves.ConsultarLoteRpsEnvio();
             destino.Prestador = new nfse_supernova_ribeiraodasneves.tcIdentificacaoPrestador();
             destino.Prestador.CpfCnpj = new nfse_supernova_ribeiraodasneves.tcCpfCnpj();
-            destino.Prestador.CpfCnpj.ItemElementName = (nfse_supernova_ribeiraodasneves.ItemChoiceType)(orig.ConsultarLoteRpsEnvio.Prestador.CpfCnpj.ItemElementName == 0 ? 0 : 1);
+            destino.Prestador.CpfCnpj.ItemElementName = orig.ConsultarLoteRpsEnvio.Prestador.CpfCnpj.ItemElementName == nfsetipos.ItemChoiceType.Cnpj ? nfse_supernova_ribeiraodasneves.ItemChoiceType.Cnpj : nfse_supernova_ribeiraodasneves.ItemChoiceType.Cpf;
             destino.Prestador.CpfCnpj.Item = orig.ConsultarLoteRpsEnvio.Prestador.CpfCnpj.Item;
             destino.Prestador.InscricaoMunicipal = orig.ConsultarLoteRpsEnvio.Prestador.InscricaoMunicipal;
             // The protocol comes from the request, not from the protocolo field kept by the send.
@@ -851,7 +850,7 @@ namespace plugins
             nfse_supernova_ribeiraodasneves.ConsultarNfseRpsEnvio destino = new nfse_supernova_ribeiraodasneves.ConsultarNfseRpsEnvio();
             destino.Prestador = new nfse_supernova_ribeiraodasneves.tcIdentificacaoPrestador();
             destino.Prestador.CpfCnpj = new nfse_supernova_ribeiraodasneves.tcCpfCnpj();
-            destino.Prestador.CpfCnpj.ItemElementName = (nfse_supernova_ribeiraodasneves.ItemChoiceType)(orig.ConsultarNfseRpsEnvio.Prestador.CpfCnpj.ItemElementName == 0 ? 0 : 1);
+            destino.Prestador.CpfCnpj.ItemElementName = orig.ConsultarNfseRpsEnvio.Prestador.CpfCnpj.ItemElementName == nfsetipos.ItemChoiceType.Cnpj ? nfse_supernova_ribeiraodasneves.ItemChoiceType.Cnpj : nfse_supernova_ribeiraodasneves.ItemChoiceType.Cpf;
             destino.Prestador.CpfCnpj.Item = orig.ConsultarNfseRpsEnvio.Prestador.CpfCnpj.Item;
 
             destino.Prestador.InscricaoMunicipal = orig.ConsultarNfseRpsEnvio.Prestador.InscricaoMunicipal;
@@ -1088,8 +1087,8 @@ namespace plugins
                     destInfDpsn.Tomador.IdentificacaoTomador = new nfsetipos.tcIdentificacaoTomador();
                     destInfDpsn.Tomador.IdentificacaoTomador.CpfCnpj = new nfsetipos.tcCpfCnpj();
                     // The Tomador block expects IdentificacaoTomador and its CpfCnpj to be
-                    // present; a missing one throws. Enum 0 maps to Cnpj and anything else to Cpf.
-                    destInfDpsn.Tomador.IdentificacaoTomador.CpfCnpj.ItemElementName = orgInfDps.Tomador.IdentificacaoTomador.CpfCnpj.ItemElementName == 0 ? nfsetipos.ItemChoiceType.Cnpj : nfsetipos.ItemChoiceType.Cpf;
+                    // present; a missing one throws. Cnpj stays Cnpj and anything else becomes Cpf.
+                    destInfDpsn.Tomador.IdentificacaoTomador.CpfCnpj.ItemElementName = orgInfDps.Tomador.IdentificacaoTomador.CpfCnpj.ItemElementName == nfse_supernova_ribeiraodasneves.ItemChoiceType.Cnpj ? nfsetipos.ItemChoiceType.Cnpj : nfsetipos.ItemChoiceType.Cpf;
                     destInfDpsn.Tomador.IdentificacaoTomador.CpfCnpj.Item = orgInfDps.Tomador.IdentificacaoTomador.CpfCnpj.Item;
                     destInfDpsn.Tomador.IdentificacaoTomador.InscricaoMunicipal = orgInfDps.Tomador.IdentificacaoTomador.InscricaoMunicipal;
                     destInfDpsn.Tomador.RazaoSocial = orgInfDps.Tomador.RazaoSocial;
@@ -1132,7 +1131,7 @@ namespace plugins
             nfse_supernova_ribeiraodasneves.ConsultarNfseFaixaEnvio destino = new nfse_supernova_ribeiraodasneves.ConsultarNfseFaixaEnvio();
             destino.Prestador = new nfse_supernova_ribeiraodasneves.tcIdentificacaoPrestador();
             destino.Prestador.CpfCnpj = new nfse_supernova_ribeiraodasneves.tcCpfCnpj();
-            destino.Prestador.CpfCnpj.ItemElementName = (nfse_supernova_ribeiraodasneves.ItemChoiceType)(orig.ConsultarNfseFaixaEnvio.Prestador.CpfCnpj.ItemElementName == 0 ? 0 : 1);
+            destino.Prestador.CpfCnpj.ItemElementName = orig.ConsultarNfseFaixaEnvio.Prestador.CpfCnpj.ItemElementName == nfsetipos.ItemChoiceType.Cnpj ? nfse_supernova_ribeiraodasneves.ItemChoiceType.Cnpj : nfse_supernova_ribeiraodasneves.ItemChoiceType.Cpf;
             destino.Prestador.CpfCnpj.Item = orig.ConsultarNfseFaixaEnvio.Prestador.CpfCnpj.Item;
             destino.Prestador.InscricaoMunicipal = orig.ConsultarNfseFaixaEnvio.Prestador.InscricaoMunicipal;
             destino.Faixa = new nfse_supernova_ribeiraodasneves.ConsultarNfseFaixaEnvioFaixa();
@@ -1191,7 +1190,7 @@ namespace plugins
             destino.Pedido.InfPedidoCancelamento.Id = orig.CancelarNfseEnvio.Pedido.InfPedidoCancelamento.Id;
             destino.Pedido.InfPedidoCancelamento.IdentificacaoNfse = new nfse_supernova_ribeiraodasneves.tcIdentificacaoNfse();
             destino.Pedido.InfPedidoCancelamento.IdentificacaoNfse.CpfCnpj = new nfse_supernova_ribeiraodasneves.tcCpfCnpj();
-            destino.Pedido.InfPedidoCancelamento.IdentificacaoNfse.CpfCnpj.ItemElementName = orig.CancelarNfseEnvio.Pedido.InfPedidoCancelamento.IdentificacaoNfse.CpfCnpj.ItemElementName == 0 ? nfse_supernova_ribeiraodasneves.ItemChoiceType.Cnpj : nfse_supernova_ribeiraodasneves.ItemChoiceType.Cpf;
+            destino.Pedido.InfPedidoCancelamento.IdentificacaoNfse.CpfCnpj.ItemElementName = orig.CancelarNfseEnvio.Pedido.InfPedidoCancelamento.IdentificacaoNfse.CpfCnpj.ItemElementName == nfsetipos.ItemChoiceType.Cnpj ? nfse_supernova_ribeiraodasneves.ItemChoiceType.Cnpj : nfse_supernova_ribeiraodasneves.ItemChoiceType.Cpf;
             destino.Pedido.InfPedidoCancelamento.IdentificacaoNfse.CpfCnpj.Item = orig.CancelarNfseEnvio.Pedido.InfPedidoCancelamento.IdentificacaoNfse.CpfCnpj.Item;
             destino.Pedido.InfPedidoCancelamento.IdentificacaoNfse.InscricaoMunicipal = orig.CancelarNfseEnvio.Pedido.InfPedidoCancelamento.IdentificacaoNfse.InscricaoMunicipal;
             // The first seven characters are dropped from the number, as for range queries. A
