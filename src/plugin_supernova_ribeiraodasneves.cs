@@ -435,7 +435,6 @@ namespace plugins
                         {
                             XmlNodeList nodesCodigo = xmlrep.GetElementsByTagName("Codigo", "*");
                             XmlNodeList nodesMens = xmlrep.GetElementsByTagName("Mensagem", "*");
-                            XmlNodeList nodesCorrecao= xmlrep.GetElementsByTagName("correcao", "*");
                             
                             for (int i = 0; i < nodesCodigo.Count; i++)
                             {
@@ -534,7 +533,6 @@ namespace plugins
                     {
                         XmlNodeList nodesCodigo = doc.GetElementsByTagName("Codigo", "*");
                         XmlNodeList nodesMens = doc.GetElementsByTagName("Mensagem", "*");
-                        XmlNodeList nodesCorrecao = doc.GetElementsByTagName("correcao", "*");
 
                         for (int i = 0; i < nodesCodigo.Count; i++)
                         {
@@ -832,11 +830,7 @@ namespace plugins
 				cpnfse[0].Nfse = new nfsetipos.tcNfse();
 				cpnfse[0].Nfse.versao = "2.00";
 				cpnfse[0].Nfse.InfNfse = new nfsetipos.tcInfNfse();
-                nfse_supernova_ribeiraodasneves.tcInfNfse infOrig = acpnfse.CompNfse[0].Nfse.InfNfse;
-				nfsetipos.tcInfNfse infDest = cpnfse[0].Nfse.InfNfse;
-				
-                ConverteNfse(infOrig,
-                            infDest);
+                ConverteNfse(acpnfse.CompNfse[0].Nfse.InfNfse, cpnfse[0].Nfse.InfNfse);
 
                 ((nfsetipos.ConsultarLoteRpsRespostaListaNfse) dest.Item).CompNfse = cpnfse;
 			}
@@ -884,11 +878,7 @@ namespace plugins
 				nfsetipos.tcCompNfse result = new nfsetipos.tcCompNfse();
 				result.Nfse = new nfsetipos.tcNfse();
 				result.Nfse.InfNfse = new nfsetipos.tcInfNfse();
-                nfse_supernova_ribeiraodasneves.tcInfNfse infOrig = ((nfse_supernova_ribeiraodasneves.tcCompNfse)orig.Item).Nfse.InfNfse;
-				nfsetipos.tcInfNfse infDest = result.Nfse.InfNfse;
-				
-                ConverteNfse(infOrig,
-                            infDest);
+                ConverteNfse(((nfse_supernova_ribeiraodasneves.tcCompNfse)orig.Item).Nfse.InfNfse, result.Nfse.InfNfse);
 
                 dest.Item = result;
 			}
@@ -1168,11 +1158,7 @@ namespace plugins
                 cpnfse[0].Nfse = new nfsetipos.tcNfse();
                 cpnfse[0].Nfse.versao = "2.00";
                 cpnfse[0].Nfse.InfNfse = new nfsetipos.tcInfNfse();
-                nfse_supernova_ribeiraodasneves.tcInfNfse infOrig = acpnfse.CompNfse[0].Nfse.InfNfse;
-                nfsetipos.tcInfNfse infDest = cpnfse[0].Nfse.InfNfse;
-
-                ConverteNfse(infOrig,
-                            infDest);
+                ConverteNfse(acpnfse.CompNfse[0].Nfse.InfNfse, cpnfse[0].Nfse.InfNfse);
 
                 ((nfsetipos.ConsultarNfseFaixaRespostaListaNfse)dest.Item).CompNfse = cpnfse;
             }
