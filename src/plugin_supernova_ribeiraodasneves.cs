@@ -512,7 +512,7 @@ namespace plugins
                 // matches the qualified name, so a prefixed element such as ns3:DataHora is not
                 // found. In that case indexing [0] below throws.
                 XmlNodeList nodesCodigoMunicipio = doc.GetElementsByTagName("CodigoMunicipio");
-                XmlNodeList nodesCodigoCanselamento = doc.GetElementsByTagName("CodigoCancelamento");
+                XmlNodeList nodesCodigoCancelamento = doc.GetElementsByTagName("CodigoCancelamento");
                 XmlNodeList nodesDataHora = doc.GetElementsByTagName("DataHora");
 
                 XmlNodeList nodesRetMensagens = doc.GetElementsByTagName("MensagemRetorno", "*");
@@ -521,7 +521,7 @@ namespace plugins
                 // MensagemRetorno. Any message at all sends the reply down the error branch.
                 if (nodesNumero.Count > 0 && nodesRetMensagens.Count == 0)
                 {
-                    resposta = "<?xml version=\"1.0\" ?><CancelarNfseResposta xmlns:xsi=\"http://www.w3.org/2001/XMLSchema-instance\" xmlns:xsd=\"http://www.w3.org/2001/XMLSchema\" xmlns=\"http://www.abrasf.org.br/nfse.xsd\"><RetCancelamento><NfseCancelamento versao=\"2.00\"><Confirmacao><Pedido><InfPedidoCancelamento><IdentificacaoNfse><Numero>" + nodesNumero[0].InnerText + "</Numero><CpfCnpj><Cnpj>" + nodesCnpj[0].InnerText + "</Cnpj></CpfCnpj><InscricaoMunicipal>" + nodesInscricaoMunicipal[0].InnerText + "</InscricaoMunicipal><CodigoMunicipio>" + nodesCodigoMunicipio[0].InnerText + "</CodigoMunicipio></IdentificacaoNfse><CodigoCancelamento>" + nodesCodigoCanselamento[0].InnerText + "</CodigoCancelamento></InfPedidoCancelamento></Pedido><DataHora>" + nodesDataHora[0].InnerText + "</DataHora></Confirmacao></NfseCancelamento></RetCancelamento></CancelarNfseResposta>";
+                    resposta = "<?xml version=\"1.0\" ?><CancelarNfseResposta xmlns:xsi=\"http://www.w3.org/2001/XMLSchema-instance\" xmlns:xsd=\"http://www.w3.org/2001/XMLSchema\" xmlns=\"http://www.abrasf.org.br/nfse.xsd\"><RetCancelamento><NfseCancelamento versao=\"2.00\"><Confirmacao><Pedido><InfPedidoCancelamento><IdentificacaoNfse><Numero>" + nodesNumero[0].InnerText + "</Numero><CpfCnpj><Cnpj>" + nodesCnpj[0].InnerText + "</Cnpj></CpfCnpj><InscricaoMunicipal>" + nodesInscricaoMunicipal[0].InnerText + "</InscricaoMunicipal><CodigoMunicipio>" + nodesCodigoMunicipio[0].InnerText + "</CodigoMunicipio></IdentificacaoNfse><CodigoCancelamento>" + nodesCodigoCancelamento[0].InnerText + "</CodigoCancelamento></InfPedidoCancelamento></Pedido><DataHora>" + nodesDataHora[0].InnerText + "</DataHora></Confirmacao></NfseCancelamento></RetCancelamento></CancelarNfseResposta>";
 
                 }
 
